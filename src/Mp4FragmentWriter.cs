@@ -72,6 +72,69 @@ internal sealed partial class Mp4FragmentWriter : IDisposable
 
     public void AddAudio(byte[] aacFrame) => audio.Add(aacFrame);
 
+    /// <summary>
+    /// Writes the buffered video and audio as one fragment, a moof and its mdat, the last video
+    /// sample lasting until <paramref name="end"/> (90 kHz), then clears the buffers.
+    /// </summary>
+    private void Flush(long end)
+    {
+        if (video.Count == 0 && audio.Count == 0) return;
+        sequence++;
+        // The moof's size doesn't depend on the offsets it carries, so a first pass measures it.
+        // Video data starts right after the mdat header, audio after the video.
+        var moof = Fragment(end, 0);
+        moof = Fragment(end, moof.Length + 8);
+        var mdat = new Boxes();
+        mdat.U32((uint)(8 + video.Sum(v => (long)v.Data.Length) + audio.Sum(a => (long)a.Length)));
+        mdat.Text("mdat");
+        file.Write(moof);
+        file.Write(mdat.ToArray());
+        foreach (var sample in video) file.Write(sample.Data);
+        foreach (var frame in audio) file.Write(frame);
+        file.Flush();
+        audioWritten += audio.Count * 1024L;
+        video.Clear();
+        audio.Clear();
+        BytesWritten = file.Position;
+    }
+
+    private byte[] Fragment(long end, int dataOffset)
+    {
+        // Sample flags: a sync sample depends on no other (0x02000000); any other video sample
+        // depends on others and is marked non-sync (0x01010000).
+        const uint Sync = 0x0200_0000, NonSync = 0x0101_0000;
+        var box = new Boxes();
+        box.Begin("moof");
+        box.Begin("mfhd", 0, 0); box.U32(sequence); box.End();
+        if (video.Count > 0)
+            Run(box, VideoTrack, video[0].Time - firstVideoTime, dataOffset, video.Select((v, i) =>
+                ((uint)((i + 1 < video.Count ? video[i + 1].Time : end) - v.Time), v.Data.Length, v.Keyframe ? Sync : NonSync)));
+        if (audio.Count > 0)
+            Run(box, AudioTrack, audioWritten, dataOffset + video.Sum(v => v.Data.Length),
+                audio.Select(a => (1024u, a.Length, Sync)));
+        box.End();
+        return box.ToArray();
+    }
+
+    private static void Run(Boxes box, uint track, long decodeTime, int dataOffset,
+        IEnumerable<(uint Duration, int Size, uint Flags)> samples)
+    {
+        box.Begin("traf");
+        // Default base is moof (0x020000): data offsets count from the start of the moof.
+        box.Begin("tfhd", 0, 0x02_0000); box.U32(track); box.End();
+        box.Begin("tfdt", 1, 0); box.U64((ulong)decodeTime); box.End();
+        // Data offset (0x1), then per sample a duration (0x100), size (0x200) and flags (0x400);
+        // no composition offsets.
+        box.Begin("trun", 0, 0x701);
+        box.U32((uint)samples.Count()); box.U32((uint)dataOffset);
+        foreach (var (duration, size, flags) in samples)
+        {
+            box.U32(duration); box.U32((uint)size); box.U32(flags);
+        }
+        box.End();
+        box.End();
+    }
+
     private static void MovieHeader(Boxes box)
     {
         box.Begin("mvhd", 0, 0);
