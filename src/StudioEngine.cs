@@ -17,7 +17,7 @@ namespace WeldeRix;
 internal sealed class StudioEngine : IAsyncDisposable
 {
     public StudioEvent Event { get; private set; }
-    public StudioStatus Status { get; private set; } = StudioStatus.Connecting;
+    public StudioStatus Status { get; private set; } = StudioStatus.Starting;
     public IReadOnlyList<CameraDevice> Cameras
     {
         get
@@ -610,11 +610,12 @@ internal sealed class StudioEngine : IAsyncDisposable
         var key = source.Id;
         // Each stall adds one to the count and a timer takes it off a minute later; the fourth
         // stall within that minute is treated as a failure.
-        reopenings[key] = reopenings.GetValueOrDefault(key) + 1;
-        if (reopenings[key] > 3) { OnCameraFailed(source, "It stopped sending video."); return; }
+        int stalls;
+        lock (reopenings) stalls = reopenings[key] = reopenings.GetValueOrDefault(key) + 1;
+        if (stalls > 3) { OnCameraFailed(source, "It stopped sending video."); return; }
         // The count is floored at zero. The decrement runs on a pool thread while stalls are
-        // counted on the video side.
-        _ = Task.Delay(60_000).ContinueWith(_ => reopenings[key] = Math.Max(0, reopenings.GetValueOrDefault(key) - 1));
+        // counted on the video side, so both take the lock.
+        _ = Task.Delay(60_000).ContinueWith(_ => { lock (reopenings) reopenings[key] = Math.Max(0, reopenings.GetValueOrDefault(key) - 1); });
         Log.Info($"Reopening {source.Name}");
         Show(new StudioNotice($"Reopening {source.Name}"));
         _ = ReopenAsync(key);

@@ -10,4 +10,4 @@ using System;
 /// <param name="ActionTitle">the button's label, if the toast has one.</param>
 /// <param name="Action">what the button does.</param>
 /// <param name="Seconds">how long it stays before going away on its own.</param>
-internal sealed record StudioNotice(string Text, bool Warning, string? ActionTitle = null, Action? Action = null, double Seconds = 6);
+internal sealed record StudioNotice(string Text, bool Warning = false, string? ActionTitle = null, Action? Action = null, double Seconds = 6);

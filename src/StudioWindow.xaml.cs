@@ -1072,7 +1072,7 @@ public partial class StudioWindow : Window
     {
         if (!ScreenShare.IsSupported)
         {
-            engine.Show(new StudioNotice("Screen sharing needs Windows 10 version 2004 or later.", true, seconds: 6));
+            engine.Show(new StudioNotice("Screen sharing needs Windows 10 version 2004 or later.", true, Seconds: 6));
             return;
         }
         HideFromCapture(true);
@@ -1083,7 +1083,7 @@ public partial class StudioWindow : Window
         catch (Exception exception)
         {
             Log.Warn($"Screen share failed: {exception.Message}");
-            engine.Show(new StudioNotice($"Screen sharing couldn't start: {exception.Message}", true, seconds: 6));
+            engine.Show(new StudioNotice($"Screen sharing couldn't start: {exception.Message}", true, Seconds: 6));
         }
         Refresh();
     }
@@ -1092,7 +1092,7 @@ public partial class StudioWindow : Window
     {
         if (!ScreenShare.IsSupported)
         {
-            engine.Show(new StudioNotice("Screen sharing needs Windows 10 version 2004 or later.", true, seconds: 6));
+            engine.Show(new StudioNotice("Screen sharing needs Windows 10 version 2004 or later.", true, Seconds: 6));
             return;
         }
         picking = true;
@@ -1108,7 +1108,7 @@ public partial class StudioWindow : Window
         catch (Exception exception)
         {
             Log.Warn($"Screen share failed: {exception.Message}");
-            engine.Show(new StudioNotice($"Screen sharing couldn't start: {exception.Message}", true, seconds: 6));
+            engine.Show(new StudioNotice($"Screen sharing couldn't start: {exception.Message}", true, Seconds: 6));
         }
         finally
         {
@@ -1172,7 +1172,7 @@ public partial class StudioWindow : Window
         catch (Exception exception)
         {
             Log.Warn($"Share dialog: {exception.Message}");
-            engine.Show(new StudioNotice("Windows couldn't open its share dialog. Copy the link instead.", true, seconds: 6));
+            engine.Show(new StudioNotice("Windows couldn't open its share dialog. Copy the link instead.", true, Seconds: 6));
         }
     }
 
