@@ -15,6 +15,55 @@ internal static partial class Amf0 {
         return stream.ToArray();
     }
 
+    /// Writes one value with its type marker: the kinds the session sends, and nothing else.
+    private static void Write(MemoryStream stream, object? value) {
+        switch (value) {
+            case null:
+                stream.WriteByte(0x05);
+                break;
+            case double number: {
+                Span<byte> buffer = stackalloc byte[9];
+                buffer[0] = 0x00;
+                BinaryPrimitives.WriteDoubleBigEndian(buffer[1..], number);
+                stream.Write(buffer);
+                break;
+            }
+            case bool flag:
+                stream.Write([0x01, (byte)(flag ? 1 : 0)]);
+                break;
+            case string text: {
+                // Strings past 65535 UTF-8 bytes don't fit the 16-bit length and go as long strings.
+                var encoded = Encoding.UTF8.GetBytes(text);
+                if (encoded.Length > ushort.MaxValue) {
+                    stream.WriteByte(0x0C);
+                    WriteUInt32(stream, (uint)encoded.Length);
+                } else {
+                    stream.WriteByte(0x02);
+                    WriteUInt16(stream, (ushort)encoded.Length);
+                }
+                stream.Write(encoded);
+                break;
+            }
+            case EcmaArray array:
+                // Tested before the plain dictionary it derives from.
+                stream.WriteByte(0x08);
+                WriteUInt32(stream, (uint)array.Count);
+                WriteProperties(stream, array);
+                break;
+            case Dictionary<string, object?> properties:
+                stream.WriteByte(0x03);
+                WriteProperties(stream, properties);
+                break;
+            case List<object?> items:
+                stream.WriteByte(0x0A);
+                WriteUInt32(stream, (uint)items.Count);
+                foreach (var item in items) Write(stream, item);
+                break;
+            default:
+                throw new ArgumentException($"AMF0 can't write a {value.GetType().Name}", nameof(value));
+        }
+    }
+
     private static void WriteProperties(
         MemoryStream stream,
         IDictionary<string, object?> properties

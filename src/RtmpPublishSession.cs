@@ -367,5 +367,7 @@ internal sealed class RtmpPublishSession : IDisposable
 /// <summary>The server answered the publish attempt with a rejection.</summary>
 internal sealed class RtmpRejectedException : Exception
 {
+    public RtmpRejectedException(string code) : base("The ingest refused the stream: " + code) => Code = code;
+
     public string Code { get; }
 }

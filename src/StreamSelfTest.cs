@@ -56,7 +56,7 @@ internal static class StreamSelfTest
         var server = target.Scheme + "://" + target.Authority + path[..path.LastIndexOf('/')];
         Log.Info($"Self-test: {codec} {width}×{height}@{FrameRate} {kbps} kbps for {seconds} s to {server}/{StreamKeys.Mask(key)}");
 
-        using var video = await VideoEncoder.StartAsync(codec, width, height, FrameRate, kbps * 1000, lowLatency: true);
+        using var video = await VideoEncoder.StartAsync(codec, width, height, FrameRate, kbps * 1000, allowSoftware: true);
         using var audio = new AacEncoder(SampleRate, Channels, 128_000);
         var metadata = new StreamMetadata(codec, width, height, FrameRate, kbps, 128, SampleRate, Channels);
         var session = await RtmpPublishSession.StartAsync(server, key, metadata, CancellationToken.None);
@@ -80,7 +80,7 @@ internal static class StreamSelfTest
         };
         // The AAC sequence header has to precede the first audio frame so the receiver can decode
         // it.
-        session.Enqueue(new FlvTag(FlvTag.Audio, 0, Flv.AacSequenceHeader(audio.AudioSpecificConfig), Keyframe: false, SequenceHeader: true));
+        session.Enqueue(new FlvTag(8, 0, Flv.AacSequenceHeader(audio.AudioSpecificConfig), IsKeyframe: false, IsSequenceHeader: true));
 
         var clock = System.Diagnostics.Stopwatch.StartNew();
         long frame = 0, sample = 0, aacFrames = 0;
@@ -109,7 +109,7 @@ internal static class StreamSelfTest
                 {
                     // Timestamps come from the AAC frame count, not the clock: frame 47 is at 47 ×
                     // 1024 × 1000 / 48000 = 1002 ms.
-                    session.Enqueue(new FlvTag(FlvTag.Audio, (uint)(aacFrames * 1024 * 1000 / SampleRate), Flv.AacFrame(aac), Keyframe: false, SequenceHeader: false));
+                    session.Enqueue(new FlvTag(8, (uint)(aacFrames * 1024 * 1000 / SampleRate), Flv.AacFrame(aac), IsKeyframe: false, IsSequenceHeader: false));
                     aacFrames++;
                 }
                 sample += 1024;

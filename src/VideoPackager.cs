@@ -20,7 +20,7 @@ internal sealed class VideoPackager(VideoCodec codec)
         foreach (var unit in units)
         {
             int type = NalUnits.Type(codec, unit);
-            if (codec == VideoCodec.Avc)
+            if (codec == VideoCodec.H264)
             {
                 // Parameter sets are kept across calls, because the encoder may send them on a
                 // different access unit than the keyframe.
@@ -37,9 +37,9 @@ internal sealed class VideoPackager(VideoCodec codec)
         }
 
         // HEVC also needs a VPS; AVC has none.
-        if (keyframe && sps != null && pps != null && (codec == VideoCodec.Avc || vps != null))
+        if (keyframe && sps != null && pps != null && (codec == VideoCodec.H264 || vps != null))
         {
-            byte[] configuration = codec == VideoCodec.Avc
+            byte[] configuration = codec == VideoCodec.H264
                 ? NalUnits.AvcConfiguration(sps, pps)
                 : NalUnits.HevcConfiguration(vps!, sps, pps);
             // A new header is sent only when the configuration bytes change, and only on a
@@ -48,7 +48,7 @@ internal sealed class VideoPackager(VideoCodec codec)
                 !configuration.AsSpan().SequenceEqual(sentConfiguration))
             {
                 sentConfiguration = configuration;
-                byte[] header = codec == VideoCodec.Avc
+                byte[] header = codec == VideoCodec.H264
                     ? Flv.AvcSequenceHeader(configuration)
                     : Flv.HevcSequenceHeader(configuration);
                 tags.Add(new FlvTag(9, timestamp, header, true, true));
@@ -60,7 +60,7 @@ internal sealed class VideoPackager(VideoCodec codec)
 
         var lengthPrefixed = NalUnits.LengthPrefixed(codec, units);
         if (lengthPrefixed.Length == 0) return tags;
-        byte[] frame = codec == VideoCodec.Avc
+        byte[] frame = codec == VideoCodec.H264
             ? Flv.AvcFrame(lengthPrefixed, keyframe)
             : Flv.HevcFrame(lengthPrefixed, keyframe);
         tags.Add(new FlvTag(9, timestamp, frame, keyframe, false));
