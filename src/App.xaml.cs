@@ -9,6 +9,10 @@ namespace WeldeRix;
 
 public sealed partial class App : System.Windows.Application
 {
+    private readonly LaunchOptions options;
+
+    internal App(LaunchOptions options) => this.options = options;
+
     private static string CrashFile =>
         Path.Combine(AppContext.BaseDirectory, "crash.txt");
 
@@ -35,6 +39,14 @@ public sealed partial class App : System.Windows.Application
         Task.Run(() => Updater.CleanUp());
 
         base.OnStartup(e);
+
+        var main = new WeldeRix.MainWindow(options);
+        MainWindow = main;
+        main.Show();
+        // A later start's arguments arrive on a pipe thread; the window takes them on its own.
+        SingleInstance.Listen(args => Dispatcher.BeginInvoke(() => main.HandleActivation(LaunchOptions.Parse(args))));
+        // Recordings cut off by a crash get their index and real name.
+        LocalRecorder.FinishLeftoversInBackground();
     }
 
     /// <summary>

@@ -250,7 +250,7 @@ public partial class MainWindow : Window
             // The lookup runs on a fresh HttpClient with a 20-second cap; a timeout or network
             // error lands in the catch below and shows the offline message, not the "no event"
             // one.
-            using var response = await http.GetAsync("https://app.example/api/events/" + key);
+            using var response = await http.GetAsync(AppConfig.WebAppUrl("/api/events/" + key));
             // A non-success status becomes an empty object, so it falls through to the "no event
             // uses this key" message rather than the network-failure one.
             payload = response.IsSuccessStatusCode
@@ -265,10 +265,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The event must echo back exactly the key we asked for; a missing, null or different
-        // stream_key means no match. A non-string stream_key would throw from GetValue here,
-        // outside the try above.
-        if (payload?["stream_key"]?.GetValue<string>() != key)
+        // The event must echo back exactly the key we asked for; a missing, null, non-string or
+        // different stream_key means no match.
+        if (payload?["stream_key"] is not JsonValue echoed || !echoed.TryGetValue<string>(out var echoedKey) || echoedKey != key)
         {
             MessageBox.Show(this, "No event uses the stream key “" + key + "”. Check the key and try again.",
                 "WeldeRix", MessageBoxButton.OK, MessageBoxImage.Warning);
