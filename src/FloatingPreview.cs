@@ -111,7 +111,7 @@ internal sealed class FloatingPreview : Window
 
     /// <summary>Shows this frame's output and its status. Text and colours are the caller's —
     /// the window paints exactly what it is given.</summary>
-    public void Update(BitmapSource preview, bool mirror, string status, Brush statusBackground, bool recording, bool muted)
+    public void Update(BitmapSource? preview, bool mirror, string status, Brush statusBackground, bool recording, bool muted)
     {
         // Assigning the same source again is skipped, so an unchanged frame does not reset the
         // image.
