@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace WeldeRix;
@@ -8,14 +8,16 @@ namespace WeldeRix;
 /// </summary>
 internal static class AppInfo
 {
-    private static readonly Assembly Self = typeof(AppInfo).Assembly;
+    // Read from the file's version fields rather than the assembly's attributes, which would load WPF's
+    // attribute types with them.
+    private static readonly FileVersionInfo Self = FileVersionInfo.GetVersionInfo(typeof(AppInfo).Assembly.Location);
 
     /// <summary>The release version, without the source revision the SDK appends after a '+'.</summary>
     public static string Version { get; } =
-        (Self.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0").Split('+')[0];
+        (Self.ProductVersion ?? "0.0.0").Split('+')[0];
 
     /// <summary>The build number: the assembly's file version.</summary>
-    public static string Build { get; } = Self.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "0";
+    public static string Build { get; } = Self.FileVersion ?? "0";
 
     /// <summary>True in Debug builds only; development shortcuts (no event lookup) depend on it.</summary>
     public static bool IsDebugBuild { get; } =
