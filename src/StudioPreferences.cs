@@ -9,12 +9,13 @@ namespace WeldeRix;
 /// </summary>
 internal sealed class StudioPreferences
 {
-    private static readonly string FilePath = Path.Combine(AppConfig.DataDirectory, "studio.json");
+    private const string FileName = "studio.json";
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
     private static readonly object Gate = new();
 
     /// <summary>Read once, on first use; the window and the engine share it.</summary>
-    public static StudioPreferences Current { get; } = Load();
+    public static StudioPreferences Current { get; } =
+        JsonFile.Load<StudioPreferences>(FileName, Json, preferences => preferences is { MediaFiles: not null, LoopingMedia: not null });
 
     /// <summary>"720p" or "1080p"; anything else is read as 1080p.</summary>
     public string Resolution { get; set; } = "1080p";
@@ -39,34 +40,6 @@ internal sealed class StudioPreferences
     public void Save()
     {
         // The engine saves from pool threads as well as the window's: one write at a time.
-        lock (Gate)
-        {
-            try
-            {
-                Directory.CreateDirectory(AppConfig.DataDirectory);
-                // Written beside and then moved over, so a crash mid-write leaves the old file whole.
-                var temporary = FilePath + ".tmp";
-                File.WriteAllText(temporary, JsonSerializer.Serialize(this, Json));
-                File.Move(temporary, FilePath, overwrite: true);
-            }
-            catch (Exception exception)
-            {
-                Log.Error("Couldn't save the Studio preferences", exception);
-            }
-        }
-    }
-
-    private static StudioPreferences Load()
-    {
-        try
-        {
-            if (File.Exists(FilePath) && JsonSerializer.Deserialize<StudioPreferences>(File.ReadAllText(FilePath), Json) is { MediaFiles: not null, LoopingMedia: not null } preferences)
-                return preferences;
-        }
-        catch (Exception exception)
-        {
-            Log.Warn("Studio preferences unreadable, starting with defaults: " + exception.Message);
-        }
-        return new StudioPreferences();
+        lock (Gate) JsonFile.Save(FileName, this, Json);
     }
 }
