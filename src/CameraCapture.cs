@@ -45,8 +45,8 @@ internal sealed class CameraCapture : IVideoSource
         this.height = height;
         capture.Failed += (_, error) => Fail(error.Code switch
         {
-            0xC00D3EA3 => $"{Name} was disconnected.",                        // MF_E_VIDEO_RECORDING_DEVICE_INVALIDATED
-            0xC00D3EA4 => $"{Name} was taken by another app.",                 // MF_E_VIDEO_RECORDING_DEVICE_PREEMPTED
+            0xC00D3EA2 => $"{Name} was disconnected.",                        // MF_E_VIDEO_RECORDING_DEVICE_INVALIDATED
+            0xC00D3EA3 => $"{Name} was taken by another app.",                 // MF_E_VIDEO_RECORDING_DEVICE_PREEMPTED
             _ => $"{Name} stopped: {error.Message}",
         });
         reader.FrameArrived += OnFrameArrived;
@@ -136,9 +136,11 @@ internal sealed class CameraCapture : IVideoSource
                 lastStandbyFrame = now;
             }
             using var frame = sender.TryAcquireLatestFrame();
-            if (frame?.VideoMediaFrame?.SoftwareBitmap is not { } bitmap) return;
+            // The bitmap outlives the frame until disposed, and undisposed ones stop the flow of frames.
+            using var bitmap = frame?.VideoMediaFrame?.SoftwareBitmap;
+            if (bitmap is null) return;
             // SystemRelativeTime is on the same QPC clock as HostClock.
-            var time = frame.SystemRelativeTime?.TotalSeconds ?? now;
+            var time = frame?.SystemRelativeTime?.TotalSeconds ?? now;
             VideoFrame picture;
             if (bitmap.BitmapPixelFormat == BitmapPixelFormat.Nv12)
                 picture = Framed(MediaItem.Nv12Bytes(bitmap), bitmap.PixelWidth, bitmap.PixelHeight, time);
