@@ -24,6 +24,7 @@ internal sealed class RtmpConnection : IDisposable
     private long received;
     private long acknowledged;
     private uint window;
+    private volatile bool disposed;
 
     private RtmpConnection(TcpClient client) => this.client = client;
 
@@ -110,7 +111,9 @@ internal sealed class RtmpConnection : IDisposable
     {
         lock (output)
         {
-            stream.Write(data);
+            // After Dispose nothing is sent: a write it cut off, or one that comes later, ends quietly.
+            try { stream.Write(data); }
+            catch (Exception) when (disposed) { return; }
             Interlocked.Add(ref bytesSent, data.Length);
         }
     }
@@ -212,6 +215,7 @@ internal sealed class RtmpConnection : IDisposable
 
     public void Dispose()
     {
+        disposed = true;
         stream.Dispose();
         client.Dispose();
     }
