@@ -101,6 +101,9 @@ internal sealed class ProgramAudio(Func<double> clock)
                 anchor = Start();
                 var due = (long)Math.Floor((now - Latency - anchor) * Rate);
                 if (due <= next) return;
+                // The timeline holds only Capacity frames: after a long stall (the PC asleep) the
+                // frames older than that are gone, so they are not produced either.
+                next = Math.Max(next, due - Capacity);
                 first = next;
                 block = new float[(due - next) * 2];
                 for (var at = next; at < due; at++)

@@ -12,27 +12,28 @@ internal static class SessionLog
     private const int Keep = 20;
     private static readonly object Gate = new();
     private static readonly string Folder = Path.Combine(AppConfig.DataDirectory, "Logs", "Sessions");
-    private static StreamWriter? writer;
-    private static string? path;
+    /// <summary>
+    /// Open sessions, oldest first: a Studio closing while the next one opens still ends its own
+    /// file, so sessions end in the order they began.
+    /// </summary>
+    private static readonly Queue<(StreamWriter Writer, string Path)> Sessions = new();
 
-    /// <summary>Starts a new session file; one still open is ended first. The key is only named masked.</summary>
+    /// <summary>Starts a new session file. The key is only named masked.</summary>
     public static void Begin(string streamKey)
     {
         string? failure = null;
         // Log is called outside the lock: Log takes its own lock first and then this one.
         lock (Gate)
         {
-            End();
             try
             {
                 Directory.CreateDirectory(Folder);
                 foreach (var old in Directory.GetFiles(Folder, "*.log").OrderDescending().Skip(Keep - 1)) File.Delete(old);
-                path = Path.Combine(Folder, $"{DateTime.Now:yyyyMMdd-HHmmss}.log");
-                writer = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read)) { AutoFlush = true };
+                var path = Path.Combine(Folder, $"{DateTime.Now:yyyyMMdd-HHmmss}.log");
+                Sessions.Enqueue((new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read)) { AutoFlush = true }, path));
             }
             catch (Exception exception)
             {
-                path = null;
                 failure = exception.Message;
             }
         }
@@ -40,16 +41,14 @@ internal static class SessionLog
         else Log.Warn("No session log: " + failure);
     }
 
-    /// <summary>Closes the session's file and returns its path, or null when no session was open.</summary>
+    /// <summary>Closes the oldest open session's file and returns its path, or null when no session was open.</summary>
     public static string? End()
     {
         lock (Gate)
         {
-            writer?.Dispose();
-            writer = null;
-            var ended = path;
-            path = null;
-            return ended;
+            if (!Sessions.TryDequeue(out var ended)) return null;
+            ended.Writer.Dispose();
+            return ended.Path;
         }
     }
 
@@ -58,8 +57,9 @@ internal static class SessionLog
     {
         lock (Gate)
         {
-            try { writer?.WriteLine(line); }
-            catch (IOException) { }
+            foreach (var (writer, _) in Sessions)
+                try { writer.WriteLine(line); }
+                catch (IOException) { }
         }
     }
 

@@ -886,7 +886,7 @@ internal sealed class StudioEngine : IAsyncDisposable
             {
                 try
                 {
-                    var json = await http.GetStringAsync($"https://studio-api.example/api/events/{Event.StreamKey}", token);
+                    var json = await http.GetStringAsync(AppConfig.WebAppUrl("/api/events/" + Event.StreamKey), token);
                     if (System.Text.Json.Nodes.JsonNode.Parse(json) is System.Text.Json.Nodes.JsonObject obj) UpdateEvent(obj);
                 }
                 catch (Exception error) when (!token.IsCancellationRequested)
