@@ -10,7 +10,10 @@ internal sealed class LaunchOptions
     public Uri? Link { get; private set; }
     /// <summary><c>--studio KEY</c>: open the Studio for this stream key after the first page.</summary>
     public string? OpenStudioKey { get; private set; }
-    /// <summary><c>--base-url URL</c>: another web app (http or https), e.g. a local one.</summary>
+    /// <summary>
+    /// <c>--base-url URL</c>: another web app (http or https), e.g. a local one. The event lookup and
+    /// its purchase check ask that web app, so Debug builds only: a release build never sets it.
+    /// </summary>
     public Uri? BaseUrl { get; private set; }
     /// <summary><c>--register-protocol</c>: register the welderix: scheme now.</summary>
     public bool RegisterProtocol { get; private set; }
@@ -41,7 +44,7 @@ internal sealed class LaunchOptions
             {
                 case "--studio": options.OpenStudioKey = Value(); break;
                 case "--base-url":
-                    options.BaseUrl = Uri.TryCreate(Value(), UriKind.Absolute, out var baseUrl) && baseUrl.Scheme is "http" or "https" ? baseUrl : null;
+                    options.BaseUrl = Uri.TryCreate(Value(), UriKind.Absolute, out var baseUrl) && baseUrl.Scheme is "http" or "https" && AppInfo.IsDebugBuild ? baseUrl : null;
                     break;
                 case "--register-protocol": options.RegisterProtocol = true; break;
                 case "--devtools": options.DevTools = true; break;

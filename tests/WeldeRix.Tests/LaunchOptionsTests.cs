@@ -14,7 +14,8 @@ public class LaunchOptionsTests
 
         // A flag's value is never taken for the link, even when it is a web address.
         Assert.Equal(new Uri("welderix://streamFor?streamKey=K1"), options.Link);
-        Assert.Equal(new Uri("http://localhost:3000/"), options.BaseUrl);
+        // Another web app, like skipping the lookup, is honoured in a Debug build only.
+        Assert.Equal(AppInfo.IsDebugBuild ? new Uri("http://localhost:3000/") : null, options.BaseUrl);
         Assert.Equal("ABC-123", options.OpenStudioKey);
         Assert.True(options.RegisterProtocol);
         Assert.True(options.DevTools);
