@@ -90,7 +90,7 @@ internal sealed class CameraCapture : IVideoSource
             }
             var format = source.CurrentFormat.VideoFormat;
             int sourceWidth = (int)Math.Max(2, format.Width), sourceHeight = (int)Math.Max(2, format.Height);
-            var (outWidth, outHeight) = ProgramGeometry.SourceSize(sourceWidth, sourceHeight, width, height, framing);
+            var (outWidth, outHeight) = ProgramGeometry.SourceSize(sourceWidth, sourceHeight, width, height, framing, allowUpscale: true);
             // The reader scales without changing the shape; a cropping framing then cuts the
             // middle out of a picture scaled to cover it.
             var cover = Math.Max((double)outWidth / sourceWidth, (double)outHeight / sourceHeight);

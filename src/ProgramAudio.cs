@@ -11,7 +11,7 @@ internal sealed class ProgramAudio(Func<double> clock)
 {
     private const int Rate = 48_000;
     private const double Latency = 0.15;
-    /// <summary>Seconds of sound that can wait on the timeline ahead of the output.</summary>
+    /// <summary>Frames of sound (four seconds) that can wait on the timeline ahead of the output.</summary>
     private const int Capacity = Rate * 4;
     /// <summary>A buffer this close to where the last one ended joins it without a gap or overlap (10 ms).</summary>
     private const int Slack = Rate / 100;
@@ -102,7 +102,13 @@ internal sealed class ProgramAudio(Func<double> clock)
                 var due = (long)Math.Floor((now - Latency - anchor) * Rate);
                 if (due <= next) return;
                 // The timeline holds only Capacity frames: after a long stall (the PC asleep) the
-                // frames older than that are gone, so they are not produced either.
+                // frames older than that are gone, so they are not produced either, and the slots the
+                // jump skips over are cleared, as Place never wrote the frames now read from them.
+                for (var at = next; at < Math.Min(due - Capacity, next + Capacity); at++)
+                {
+                    var slot = (int)(at % Capacity) * 2;
+                    timeline[slot] = timeline[slot + 1] = 0;
+                }
                 next = Math.Max(next, due - Capacity);
                 first = next;
                 block = new float[(due - next) * 2];

@@ -58,7 +58,7 @@ internal sealed class StudioEngine : IAsyncDisposable
 
     public bool Muted { get => audio.Muted; set { if (audio.Muted == value) return; audio.Muted = value; Log.Info(value ? "Muted" : "Unmuted"); Changed?.Invoke(); } }
     public bool VideoSoundOnAir => !audio.Microphone.IsOpen;
-    public bool IsBroadcasting => Status is StudioStatus.Live or StudioStatus.Reconnecting or StudioStatus.Stopping;
+    public bool IsBroadcasting => Status is StudioStatus.Connecting or StudioStatus.Live or StudioStatus.Reconnecting or StudioStatus.Stopping;
 
     // When set, the saved media list is neither loaded at start nor overwritten.
     public static bool SkipSavedMedia { get; set; }
@@ -635,7 +635,12 @@ internal sealed class StudioEngine : IAsyncDisposable
             Show(new StudioNotice($"{source.Name} stopped — switched to {next.Name}.", Warning: true));
             _ = SelectCameraAsync(next.Id, remember: false);
         }
-        else Show(new StudioNotice($"{source.Name} stopped. Choose another camera.", Warning: true));
+        else
+        {
+            // Cleared, as ReopenAsync does, so picking this camera again once it is back opens it afresh.
+            SelectedCameraId = null;
+            Show(new StudioNotice($"{source.Name} stopped. Choose another camera.", Warning: true));
+        }
     }
 
     private void OnDevicesChanged()

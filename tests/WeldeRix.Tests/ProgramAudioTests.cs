@@ -122,6 +122,19 @@ public class ProgramAudioTests
     }
 
     [Fact]
+    public void AfterAStallLongerThanTheTimelineOldSoundIsNotReplayed()
+    {
+        var now = 100.0;
+        var audio = new ProgramAudio(() => now);
+        var peaks = new List<float>();
+        audio.Level += (peak, _) => peaks.Add(peak);
+        audio.Place(100, Enumerable.Repeat(0.5f, 9600).ToArray());
+        now = 108;   // the PC slept: what was placed at 100 s is older than the four seconds the timeline holds
+        audio.Tick();
+        Assert.Equal(0f, Assert.Single(peaks));
+    }
+
+    [Fact]
     public void AFaderChangeLandsInsideTheBlockAndTheFadeCarriesOver()
     {
         var fader = new Fader(open: false);
