@@ -1,5 +1,6 @@
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
+using System.Runtime.CompilerServices;
 using Windows.Devices.Enumeration;
 
 namespace WeldeRix;
@@ -58,9 +59,10 @@ internal sealed class DeviceCatalog : IDisposable, IMMNotificationClient
     }
 
     /// <summary>
-    /// Runs on watcher and audio callback threads without serialising the list assignments, so
-    /// Changed may fire on any thread.
+    /// Runs on watcher and audio callback threads one at a time, so an older list never replaces
+    /// a newer one; Changed may fire on any thread.
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void Refresh()
     {
         List<CameraDevice> cameras;
@@ -131,7 +133,7 @@ internal sealed class DeviceCatalog : IDisposable, IMMNotificationClient
         // InDock must be explicitly false; missing enclosure data makes the comparison false, so
         // such cameras skip this branch.
         bool sits = info.EnclosureLocation?.InDock == false && info.EnclosureLocation?.InLid != true;
-        if (sits && panel is not (Panel.Front or Panel.Back))
+        if (sits && panel is not (Panel.Front or Panel.Back or Panel.Unknown))
             return CameraKind.BuiltIn;
         if (panel is Panel.Front or Panel.Back || info.EnclosureLocation?.InLid == true)
             return CameraKind.BuiltIn;
