@@ -46,14 +46,20 @@ internal sealed class NativeBridge(MainWindow window)
         }
 
         JsonNode? request;
-        try { request = JsonNode.Parse(e.WebMessageAsJson); }
-        catch (JsonException) { return; }
-        // Anything other than a call, such as malformed JSON, gets no reply at all.
-        if (request?["kind"]?.GetValue<string>() != "call") return;
+        long id;
+        string type;
+        try
+        {
+            request = JsonNode.Parse(e.WebMessageAsJson);
+            // Anything other than a call, such as malformed JSON, a message that is no object or
+            // fields of the wrong JSON type, gets no reply at all.
+            if (request?["kind"]?.GetValue<string>() != "call") return;
 
-        // A missing id replies to id 0, so the page can only match replies to calls it gave an id.
-        var id = request["id"]?.GetValue<long>() ?? 0;
-        var type = request["type"]?.GetValue<string>() ?? "";
+            // A missing id replies to id 0, so the page can only match replies to calls it gave an id.
+            id = request["id"]?.GetValue<long>() ?? 0;
+            type = request["type"]?.GetValue<string>() ?? "";
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { return; }
         var payload = request["payload"] as JsonObject ?? new JsonObject();
 
         object? result = null;
