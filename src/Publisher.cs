@@ -31,7 +31,7 @@ internal sealed class Publisher : IDisposable
     private readonly int maximumBitrate;
     private readonly VideoCodec preferredCodec;
     private readonly object gate = new();
-    private readonly CancellationTokenSource cancel = new();
+    private CancellationTokenSource cancel = new();
     private readonly List<(long First, float[] Stereo)> ring = new();
     private VideoEncoder? encoder;
     private VideoPackager? packager;
@@ -75,6 +75,7 @@ internal sealed class Publisher : IDisposable
 
     public void Start()
     {
+        CancellationToken token;
         lock (gate)
         {
             // A second Start while already live does nothing, so only one RunAsync loop ever runs.
@@ -84,10 +85,13 @@ internal sealed class Publisher : IDisposable
             }
 
             wantsLive = true;
+            // Each run gets a new token source, so a publisher that was stopped can publish again.
+            cancel = new CancellationTokenSource();
+            token = cancel.Token;
         }
 
         Log.Info("Publish requested");
-        loop = Task.Run(() => RunAsync(cancel.Token));
+        loop = Task.Run(() => RunAsync(token));
     }
 
     public void Video(byte[] nv12, double time)
@@ -155,12 +159,13 @@ internal sealed class Publisher : IDisposable
             // later attempt reports Reconnecting.
             Set(Attempt == 1 && !wasLive ? PublisherState.Connecting : PublisherState.Reconnecting, Attempt, Reason, Problem);
             Stopwatch watch = Stopwatch.StartNew();
+            RtmpPublishSession? current = null;
             try
             {
                 await PrepareEncoderAsync(wasLive);
                 StreamMetadata metadata = new(encoder!.Codec, width, height, FrameRate, controller!.Bitrate / 1000,
                     AudioBitrate / 1000, SampleRate, Channels);
-                RtmpPublishSession current = await RtmpPublishSession.StartAsync(server, streamKey, metadata, token);
+                current = await RtmpPublishSession.StartAsync(server, streamKey, metadata, token);
                 Log.Info($"Publishing (attempt {Attempt}, {watch.Elapsed.TotalSeconds:0.00} s)");
                 OpenGate(current);
                 LiveSince ??= DateTime.UtcNow;
@@ -194,6 +199,9 @@ internal sealed class Publisher : IDisposable
             catch (Exception failure)
             {
                 CloseGate();
+                // A session that started before the failure is closed, so no connection stays open
+                // across retries.
+                current?.Dispose();
                 failures++;
                 Reason = Describe(failure);
                 Log.Warn($"Publish attempt {Attempt} failed after {watch.Elapsed.TotalSeconds:0.00} s: {Reason}");
