@@ -299,8 +299,10 @@ internal sealed class RtmpPublishSession : IDisposable
                 lock (gate) lastSentTimestamp = tag.Timestamp;
             }
         }
-        catch (Exception ex) when (!cancel.IsCancellationRequested)
+        catch (Exception ex)
         {
+            // Caught whether or not the session is shutting down, since nothing above this thread
+            // catches; Fail stays quiet once it is.
             Fail("Upload failed: " + ex.Message);
         }
     }

@@ -574,11 +574,14 @@ sealed class MicCapture : IAudioSource
                 }
             }
         }
-        catch (Exception error) when (!stopping)
+        catch (Exception error)
         {
-            Fail(error.HResult == unchecked((int)0x88890004)
-                ? Name + " was disconnected."
-                : Name + " stopped: " + error.Message);
+            // Caught while stopping too, since nothing above this thread catches; a failure the
+            // disposal caused is not reported.
+            if (!stopping)
+                Fail(error.HResult == unchecked((int)0x88890004)
+                    ? Name + " was disconnected."
+                    : Name + " stopped: " + error.Message);
         }
     }
 
