@@ -47,6 +47,7 @@ public partial class StudioWindow : Window
     private int refreshPending;
     private bool closingConfirmed;
     private bool shutdownDone;
+    private bool shuttingDown;
     private bool picking;
     private bool hiddenFromCapture;
     private DateTime copiedUntil;
@@ -1308,6 +1309,13 @@ public partial class StudioWindow : Window
             return;
         }
 
+        // A close asked for while the shutdown below is still releasing the devices waits for it.
+        if (shuttingDown)
+        {
+            e.Cancel = true;
+            return;
+        }
+
         // closingConfirmed skips the question when the caller has already decided, either when
         // switching events in Open or through CloseNow.
         if (engine.IsBroadcasting && !closingConfirmed &&
@@ -1319,6 +1327,7 @@ public partial class StudioWindow : Window
 
         // The window stays open until the camera and the microphone are released, then closes itself.
         e.Cancel = true;
+        shuttingDown = true;
         WindowPlacement.Save(this, "Studio");
         clock.Stop();
         tileClock.Stop();
