@@ -248,6 +248,8 @@ static class Mp4Finalizer
             if ((flags & 0x10) != 0) { defSize = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(at)); at += 4; }
             if ((flags & 0x20) != 0) defFlags = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(at));
 
+            // A run without a data offset follows the previous run's data, the first run the base.
+            long next = basePos;
             foreach (var (run, _) in
                 Children(data, start: traf, end: trafEnd, "trun"))
             {
@@ -259,12 +261,12 @@ static class Mp4Finalizer
 
                 int count = (int)BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(run + 4));
                 int pos = run + 8;
-                long samplePos = basePos;
+                long samplePos = next;
                 if ((runFlags & 0x1) != 0)
                 {
                     // The data offset is signed and relative to the base, so it can point before
                     // the fragment. A negative absolute position drops the run below.
-                    samplePos += BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(pos));
+                    samplePos = basePos + BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(pos));
                     pos += 4;
                 }
                 uint? firstFlags = null;
@@ -298,6 +300,7 @@ static class Mp4Finalizer
                         (sampleFlags & 0x1_0000) == 0;
                     runBytes += size;
                 }
+                next = samplePos + runBytes;
 
                 // Runs cut off at the end add nothing.
                 if (count == 0 || samplePos < 0 || samplePos + runBytes > end)
