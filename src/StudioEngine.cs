@@ -564,8 +564,9 @@ internal sealed class StudioEngine : IAsyncDisposable
         share.Ended += reason => { if (screenShare == share) EndScreenShare(reason); };
         // Checked after the handler is attached, so a share that ended before or during the attach
         // is still handled once.
-        if (share.EndedReason is { } already) { EndScreenShare(already); return; }   // ended while the picker was still open
+        // The share it replaces stops either way, even when this one ended already.
         if (previous is not null) _ = Task.Run(previous.Dispose);
+        if (share.EndedReason is { } already) { EndScreenShare(already); return; }   // ended while the picker was still open
         Changed?.Invoke();
         await SelectCameraAsync("screen-share", remember: false);
     }
