@@ -562,10 +562,10 @@ internal sealed class StudioEngine : IAsyncDisposable
         // The check against the current share stops an old share's late Ended event from ending
         // the share that replaced it.
         share.Ended += reason => { if (screenShare == share) EndScreenShare(reason); };
-        // Checked after the handler is attached, so a share that ended before or during the attach
-        // is still handled once.
         // The share it replaces stops either way, even when this one ended already.
         if (previous is not null) _ = Task.Run(previous.Dispose);
+        // Checked after the handler is attached, so a share that ended before or during the attach
+        // is still handled once.
         if (share.EndedReason is { } already) { EndScreenShare(already); return; }   // ended while the picker was still open
         Changed?.Invoke();
         await SelectCameraAsync("screen-share", remember: false);
