@@ -39,7 +39,7 @@ internal abstract record AppLink
                     // A short link whose path is /streamFor with a key that passes the check opens
                     // the studio directly, with no lookup; any other path is resolved online.
                     if (url.AbsolutePath == "/streamFor")
-                        if (KeyIn(query) is { } staleStudioKey) return new Studio(staleStudioKey);
+                        if (KeyIn(query) is { } studioKey) return new Studio(studioKey);
                     return new Branch(url);
                 }
                 // Older links carried the stream key in the page's own URL.

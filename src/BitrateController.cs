@@ -71,7 +71,7 @@ internal sealed class BitrateController {
         if ((congested && steadyBacklog > 32 * 1024) || backlog > 1.5) {
             calmSeconds = 0;
             // During the hold only a backlog above six seconds forces another cut.
-            if (holdSeconds > 0 && backlog <= slowest) return null;
+            if (holdSeconds > 0 && backlog <= breakHoldAt) return null;
 
             // With nothing measured sent, the cut falls back to 80% of the current rate.
             long reduced = capacity > 0 ? capacity * 9 / 10 : Bitrate * 8L / 10;
@@ -112,7 +112,7 @@ internal sealed class BitrateController {
             ? 0
             : queuedBytes * 8.0 / Math.Max(Math.Max(sentBytesPerSecond * 8, payloadBitsPerSecond / 4), 1);
 
-    private const double slowest = 6;
+    private const double breakHoldAt = 6;
     private const double steepAt = 3;
 
     public enum Reason { Congested, Backlog, Recovered }

@@ -23,7 +23,7 @@ internal readonly record struct HevcSps(
         // These four bits are the video parameter set id, which is not kept.
         reader.Skip(4);
         // This holds the sub-layer count minus one. The record gets it plus one.
-        var maxSubLayers = (int)reader.Read(3);
+        var maxSubLayersMinus1 = (int)reader.Read(3);
         var temporalIdNesting = reader.Read(1) == 1;
         var profileSpace = (int)reader.Read(2);
         var tier = reader.Read(1) == 1;
@@ -35,10 +35,10 @@ internal readonly record struct HevcSps(
             constraintFlags[i] = (byte)reader.Read(8);
 
         var levelIdc = (byte)reader.Read(8);
-        var subLayerProfilePresentFlags = new bool[maxSubLayers];
-        var subLayerLevelPresentFlags = new bool[maxSubLayers];
+        var subLayerProfilePresentFlags = new bool[maxSubLayersMinus1];
+        var subLayerLevelPresentFlags = new bool[maxSubLayersMinus1];
 
-        for (var i = 0; i < maxSubLayers; ++i)
+        for (var i = 0; i < maxSubLayersMinus1; ++i)
         {
             subLayerProfilePresentFlags[i] = reader.Read(1) == 1;
             subLayerLevelPresentFlags[i] = reader.Read(1) == 1;
@@ -46,11 +46,11 @@ internal readonly record struct HevcSps(
 
         // When the value is above zero, the layout is padded out to eight entries with two
         // reserved bits each.
-        if (maxSubLayers > 0)
-            for (var i = maxSubLayers; i < 8; ++i)
+        if (maxSubLayersMinus1 > 0)
+            for (var i = maxSubLayersMinus1; i < 8; ++i)
                 reader.Skip(2);
 
-        for (var i = 0; i < maxSubLayers; ++i)
+        for (var i = 0; i < maxSubLayersMinus1; ++i)
         {
             // A sub-layer profile block is 88 bits and a level block is 8 bits. Neither is kept.
             if (subLayerProfilePresentFlags[i])
@@ -86,7 +86,7 @@ internal readonly record struct HevcSps(
             compatibilityFlags,
             constraintFlags,
             levelIdc,
-            maxSubLayers + 1,
+            maxSubLayersMinus1 + 1,
             temporalIdNesting,
             chromaFormat,
             bitDepthLumaMinus8,

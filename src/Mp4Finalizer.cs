@@ -165,10 +165,10 @@ static class Mp4Finalizer
 
     /// <summary>True when a movie box is one this app wrote.</summary>
     static bool IsOurs(byte[] movie) =>
-        Encoding.ASCII.GetString(movie).Contains($"{Track0Name}\0", StringComparison.Ordinal);
+        Encoding.ASCII.GetString(movie).Contains($"{VideoHandlerName}\0", StringComparison.Ordinal);
 
     /// <summary>The handler name our video track carries.</summary>
-    const string Track0Name = "WeldeRix video";
+    const string VideoHandlerName = "WeldeRix video";
 
     /// <summary>
     /// The tracks of a movie box that have a timescale and a sample description, found by

@@ -251,13 +251,13 @@ internal sealed partial class Mp4FragmentWriter : IDisposable
         // Two channels, 16-bit samples, and a 48000 Hz rate in 16.16 fixed point.
         box.U16(2); box.U16(16); box.U32(0); box.U32(48000u << 16);
         box.Begin("esds", 0, 0);
-        var decoderConfig = Descriptor(0x05, audioSpecificConfig);
+        var decoderSpecificInfo = Descriptor(0x05, audioSpecificConfig);
         // 0x40 marks the audio object type as MPEG-4 Audio, and 0x15 marks an audio stream. The
         // three zero bytes are the buffer size.
         var decoder = new List<byte> { 0x40, 0x15, 0, 0, 0 };
         decoder.AddRange(BigEndian((uint)bitrate));
         decoder.AddRange(BigEndian((uint)bitrate));
-        decoder.AddRange(decoderConfig);
+        decoder.AddRange(decoderSpecificInfo);
         var config = Descriptor(0x04, decoder.ToArray());
         // ES_ID 0 followed by a zero flags byte. The tag 0x06 descriptor below is the SL config
         // with predefined value 2.

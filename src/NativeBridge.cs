@@ -110,11 +110,11 @@ internal sealed class NativeBridge(MainWindow window)
             // The user edited the event inside the web app; the open studio follows it when it
             // is showing that same event.
             case "updateStudioEvent":
-                var ukey = payload["streamKey"]?.GetValue<string>() ?? payload["stream_key"]?.GetValue<string>();
+                var streamKey = payload["streamKey"]?.GetValue<string>() ?? payload["stream_key"]?.GetValue<string>();
                 var openStudio = StudioWindow.Current;
                 // A missing key never matches, so an update without one changes nothing but is
                 // still answered ok.
-                if (openStudio is not null && ukey == openStudio.Engine.Event.StreamKey)
+                if (openStudio is not null && streamKey == openStudio.Engine.Event.StreamKey)
                     openStudio.Engine.UpdateEvent(payload);
                 return new { ok = true };
 

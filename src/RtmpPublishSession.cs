@@ -330,9 +330,9 @@ internal sealed class RtmpPublishSession : IDisposable
     /// well inside the budget.</summary>
     public async Task StopAsync(TimeSpan drain)
     {
-        var deadline = Stopwatch.StartNew();
+        var draining = Stopwatch.StartNew();
         // Draining stops early on failure because the remaining bytes can no longer be delivered.
-        while (QueuedBytes > 0 && deadline.Elapsed < drain && failed == 0)
+        while (QueuedBytes > 0 && draining.Elapsed < drain && failed == 0)
             await Task.Delay(50);
         try
         {

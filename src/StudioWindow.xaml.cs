@@ -264,11 +264,11 @@ public partial class StudioWindow : Window
         // The meter's level is multiplied by the 16 segments and rounded. A level of 0.5 lights 8
         // segments. Segments past 85% of the meter (index 14 and up) are red, past 65% (index 11
         // to 13) gold, and the rest green.
-        int lit_ = engine.Muted ? 0 : (int)Math.Round(engine.Level * meter.Length);
+        int litSegments = engine.Muted ? 0 : (int)Math.Round(engine.Level * meter.Length);
         for (int i = 0; i < meter.Length; i++)
         {
             double at = (double)i / meter.Length;
-            meter[i].Fill = i >= lit_ ? Unlit : at > 0.85 ? Brushes.Red : at > 0.65 ? Brushes.Gold : Brushes.LimeGreen;
+            meter[i].Fill = i >= litSegments ? Unlit : at > 0.85 ? Brushes.Red : at > 0.65 ? Brushes.Gold : Brushes.LimeGreen;
         }
         MuteButton.Content = new StackPanel
         {

@@ -456,9 +456,9 @@ sealed class VideoMedia : MediaItem
         lock (soundGate)
             foreach (var (start, frames) in sound)
             {
-                var fromTime = Math.Max(from, start);
+                var fromFrame = Math.Max(from, start);
                 var until = Math.Min(from + cells, start + frames.Length / 2);
-                for (var at = fromTime; at < until; at++)
+                for (var at = fromFrame; at < until; at++)
                 {
                     // While the fader is moving, each frame takes its own gain; gains is indexed
                     // from the buffer's start, hence at - from.
