@@ -39,7 +39,7 @@ internal static class DebugSnapshots
             {
                 // Content is rendered without the window chrome, so a backdrop is painted first; a
                 // non-opaque window background would leave transparent pixels in the PNG.
-                Brush fill = (window as Window)?.Background is SolidColorBrush { Color.A: 255 } solid ? solid : window.TryFindResource("SolidBackgroundFillColorBaseBrush") as Brush ?? SystemColors.WindowBrush;
+                Brush fill = window.Background is SolidColorBrush { Color.A: 255 } solid ? solid : window.TryFindResource("SolidBackgroundFillColorBaseBrush") as Brush ?? SystemColors.WindowBrush;
                 context.DrawRectangle(fill, null, new Rect(0, 0, content.ActualWidth, content.ActualHeight));
             }
             // The backdrop must be rendered before the content so the content draws over it.
