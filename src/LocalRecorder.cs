@@ -113,7 +113,7 @@ sealed class LocalRecorder : IDisposable
     {
         // The time is converted to 100 ns units; frames the encoder does not accept are only
         // counted.
-        if (!encoder.Encode(nv12, (long)Math.Round(time * 1e7))) Interlocked.Increment(ref droppedVideo);
+        if (!encoder.Encode(nv12, (long)Math.Round(time * MF.ReferenceTimePerSecond))) Interlocked.Increment(ref droppedVideo);
     }
 
     public void Audio(double audioAnchor, long first, float[] stereo)
@@ -169,7 +169,7 @@ sealed class LocalRecorder : IDisposable
                 : NalUnits.HevcConfiguration(vps!, sps, pps);
             writer = new Mp4FragmentWriter(PartPath, encoder.Codec, width, height, config,
                 aac.AudioSpecificConfig, AudioBitrate);
-            start = picture.Time / 1e7;
+            start = picture.Time / MF.ReferenceTimePerSecond;
             // Flushes the buffered audio from the video start time, so both tracks begin together.
             FeedAudio();
         }

@@ -10,12 +10,12 @@ namespace WeldeRix;
 /// </summary>
 internal sealed class Publisher : IDisposable
 {
-    private const int AudioBitrate = 96000;
+    private const int AudioBitrate = BitrateController.AudioBitrate;
     private const int RingSeconds = 3;
     private const int SampleRate = 48000;
     private const int Channels = 2;
     private const int FrameRate = 30;
-    private const int MinimumBitrate = 61440;
+    private const int MinimumBitrate = BitrateController.Floor;
     private const int AacFrameSamples = 1024;
 
     private static readonly TimeSpan[] Backoff =
@@ -98,7 +98,7 @@ internal sealed class Publisher : IDisposable
     {
         // Capture time in seconds is turned into 100 ns ticks, which is the unit OnEncoded divides
         // back out of.
-        encoder?.Encode(nv12, (long)Math.Round(time * 1e7));
+        encoder?.Encode(nv12, (long)Math.Round(time * MF.ReferenceTimePerSecond));
     }
 
     public void Audio(double anchor, long first, float[] stereo)
@@ -322,7 +322,7 @@ internal sealed class Publisher : IDisposable
                 return;
             }
 
-            double time = picture.Time / 1e7;
+            double time = picture.Time / MF.ReferenceTimePerSecond;
             // A NaN gate start means no picture has gone out since OpenGate. The first packaged
             // picture sets time zero for both video and audio. Pictures that package to no tags
             // are dropped until one produces some.

@@ -156,7 +156,7 @@ internal sealed class RtmpPublishSession : IDisposable
             ["height"] = (double)metadata.Height,
             ["videodatarate"] = (double)metadata.VideoKbps,
             ["framerate"] = (double)metadata.FrameRate,
-            ["videocodecid"] = metadata.Codec == VideoCodec.Hevc ? 1752589105.0 : 7.0,
+            ["videocodecid"] = metadata.Codec == VideoCodec.Hevc ? Flv.HevcCodecId : 7.0,
             ["audiodatarate"] = (double)metadata.AudioKbps,
             ["audiosamplerate"] = (double)metadata.SampleRate,
             ["audiosamplesize"] = 16.0,
