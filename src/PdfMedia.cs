@@ -23,13 +23,13 @@ internal sealed class PdfMedia : MediaItem
     public override string Detail => $"{page + 1} / {Pages}";
 
     /// <summary>
-    /// Opens a document and shows its first page. <paramref name="path"/> may be the PDF itself
-    /// or an already converted image for it; <paramref name="pdf"/> then names the original.
+    /// Opens a document and shows its first page. <paramref name="path"/> is the file that was added, the PDF
+    /// itself or a presentation; for a presentation <paramref name="pdf"/> names the PDF made from it.
     /// </summary>
     public static async Task<MediaItem> LoadAsync(string path, int programWidth, int programHeight, string? pdf = null)
     {
         var item = new PdfMedia(path, programWidth, programHeight);
-        // When a converted image is passed, the pages still come from the named original PDF.
+        // For a presentation the pages come from the PDF made from it.
         var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(pdf ?? path);
         item.document = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
 
